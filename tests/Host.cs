@@ -26,7 +26,8 @@ namespace BIRDUP.Tests
         {
             var player = Start(before: before);
             Plugin.Instance.Birds.RequestToggle();
-            Loop.Run(.1f);
+            // Past the server's quarter second between one player's toggles.
+            Loop.Run(.3f);
             return player;
         }
         internal static void Press(string key)
