@@ -38,7 +38,6 @@ namespace UnityEngine
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (!field.IsNotSerialized) field.SetValue(to, field.GetValue(from));
         }
-        public override string ToString() => name;
     }
 
     public sealed class GameObject : Object
@@ -125,7 +124,7 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Transform> children = new();
         public Vector3 localPosition, localScale = Vector3.one;
         public Quaternion localRotation = Quaternion.identity;
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
             Vector3 oldPosition = position; Quaternion oldRotation = rotation;
@@ -189,7 +188,6 @@ namespace UnityEngine
     {
         public Vector2 size;
         public Rect(Vector2 size) => this.size = size;
-        public float width => size.x;
         public float height => size.y;
     }
 

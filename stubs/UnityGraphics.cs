@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }
 namespace UnityEngine
 {
@@ -84,7 +84,6 @@ namespace UnityEngine.UI
         {
             readonly List<Action> calls = new();
             public void AddListener(Action call) => calls.Add(call);
-            public void Invoke() => calls.ForEach(call => call());
         }
     }
     public class Image : MonoBehaviour

@@ -52,7 +52,6 @@ public class ZDOMan
         return m_objects[zdo.m_uid] = zdo;
     }
     public ZDO GetZDO(ZDOID id) => m_objects.TryGetValue(id, out var zdo) ? zdo : null;
-    public void DestroyZDO(ZDO zdo) => m_objects.Remove(zdo.m_uid);
 }
 
 public class ZPackage
@@ -109,7 +108,7 @@ public class ZNetPeer
 
 public class ZNet : MonoBehaviour
 {
-    public struct PlayerInfo { public string m_name; public ZDOID m_characterID; public bool m_publicPosition; }
+    public struct PlayerInfo { public ZDOID m_characterID; public bool m_publicPosition; }
     public static ZNet instance;
     public bool m_isServer;
     public readonly List<ZNetPeer> m_peers = new();
@@ -122,7 +121,7 @@ public class ZNet : MonoBehaviour
     // A client is connected to the server alone.
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
     public ZDOID LocalPlayerCharacterID => Player.m_localPlayer ? Player.m_localPlayer.GetZDOID() : ZDOID.None;
-    public void GetOtherPublicPlayers(List<PlayerInfo> playerList) =>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void GetOtherPublicPlayers(List<PlayerInfo> playerList) =>
         playerList.AddRange(m_players.Where(info => info.m_publicPosition && info.m_characterID != LocalPlayerCharacterID));
 }
 
@@ -185,7 +184,7 @@ public class Character : MonoBehaviour
     }
     void OnDestroy() => s_characters.Remove(this);
     void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
-    public void CustomFixedUpdate(float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CustomFixedUpdate(float dt)
     {
         UpdateGroundContact(dt);
         UpdateMotion(dt);
@@ -238,7 +237,7 @@ public class Player : Character
     bool m_crouchToggled;
     public long GetPlayerID() => m_playerID;
     bool TakeInput() => !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Minimap.IsOpen() && !InCutscene() && !IsDead();
-    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold,
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold,
         bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
         m_moveDir = movedir; m_run = run;
@@ -249,7 +248,7 @@ public class Player : Character
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverName() => m_name;
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverText() => m_name;
     [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerAttackInput(float dt) => m_inAttack = true;
-    public void Interact(GameObject go, bool hold, bool alt) => go.GetComponent<Interactable>()?.Interact(this, hold, alt);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Interact(GameObject go, bool hold, bool alt) => go.GetComponent<Interactable>()?.Interact(this, hold, alt);
     public void Message(MessageHud.MessageType type, string msg) { if (MessageHud.instance) MessageHud.instance.ShowMessage(type, msg); }
 }
 
@@ -325,7 +324,7 @@ public class Hud : MonoBehaviour
 public class GuiBar : MonoBehaviour { public RectTransform m_bar; }
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
     public static MessageHud instance;
     public readonly List<string> m_messages = new();
     void Awake() => instance = this;
@@ -398,7 +397,7 @@ namespace Valheim.UI
             if (element.Interact?.Invoke() == true && element.CloseOnInteract?.Invoke() == true) Close(false);
         }
         // An instant close hides the radial now; otherwise it fades out over 0.25 s.
-        public void Close(bool instant)
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Close(bool instant)
         {
             if (instant) gameObject.SetActive(false);
             else m_closeAt = Time.time + .25f;

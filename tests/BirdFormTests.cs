@@ -160,7 +160,10 @@ namespace BIRDUP.Tests
             var player = Host.Bird();
             player.transform.position = new Vector3(5, 0, 0);
             Loop.Run(.6f);
+            // A beam over the bird, and at the clear spot a box on a layer that never collides with the player.
             new GameObject("beam", typeof(BoxCollider)).transform.position = new Vector3(10, 1.2f, 0);
+            new GameObject("mist", typeof(BoxCollider)) { layer = 9 }.transform.position = new Vector3(5, 1.2f, 0);
+            Physics.IgnoreLayerCollision(0, 9);
             player.transform.position = new Vector3(10, 0, 0);
             Loop.Run(.6f);
             Plugin.Instance.Birds.RequestToggle();

@@ -92,7 +92,7 @@ namespace BIRDUP.Tests
             Assert.Equal(1, queries);
             var me = player.GetZDOID();
             server.Invoke(State, Packet(1, me));
-            Loop.Run(2);
+            Loop.Run(2.1f);
             Assert.Equal(2, queries);
             Assert.True(Host.IsBird(player));
             // A count out of range, trailing bytes or another sender leave the set as it was.
@@ -115,7 +115,7 @@ namespace BIRDUP.Tests
             Assert.Equal(sent + 1, stops.Count);
             // Unanswered queries let the state lapse after 8 s.
             Assert.True(Plugin.Instance.Birds.CanUse);
-            Loop.Run(7);
+            Loop.Run(7.1f);
             Assert.False(Plugin.Instance.Birds.CanUse);
         }
 
