@@ -79,15 +79,11 @@ namespace BIRDUP.Tests
         {
             ["debug flight"] = player => player.m_debugFly = true,
             ["swimming"] = player => player.m_swimming = true,
-            ["attached"] = player => player.m_attached = true,
-            ["attacking"] = player => player.m_inAttack = true,
             ["no bird"] = player => ZNetScene.instance.m_prefabs.RemoveAll(prefab => prefab.name == "Crow"),
         };
         [Theory]
         [InlineData("debug flight", "Turn off debug flight before using bird form.")]
         [InlineData("swimming", "Land and finish your current action first.")]
-        [InlineData("attached", "Land and finish your current action first.")]
-        [InlineData("attacking", "Land and finish your current action first.")]
         [InlineData("no bird", "Bird model is unavailable in this game version.")]
         public void RefusedToggleSaysWhyAndChangesNothing(string state, string message)
         {

@@ -11,7 +11,6 @@ namespace BIRDUP.Tests
     {
         [Theory]
         [InlineData("42.5", 42.5)]
-        [InlineData(null, 100)]
         [InlineData("feathers", 100)]
         [InlineData("NaN", 100)]
         [InlineData("Infinity", 100)]

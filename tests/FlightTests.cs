@@ -32,6 +32,13 @@ namespace BIRDUP.Tests
             Loop.Run(2);
             Assert.Equal(18f, player.GetVelocity().magnitude, 1);
             ZInput.SetKey(Host.Run, false);
+            // Crouch glides down to land; jump cancels the glide.
+            Host.Press(Host.Crouch);
+            Loop.Run(.5f);
+            Assert.True(player.GetVelocity().y < -3);
+            Host.Press(Host.Jump);
+            Loop.Run(1);
+            Assert.Equal(0, player.GetVelocity().y, .1);
             Host.Press(Host.Crouch);
             Loop.Run(5);
             Assert.Equal((true, 0f, 100f), (player.IsOnGround(), player.transform.position.y, player.m_health));
