@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: objects, components, transforms, the frame loop, a little physics
-// and the UI types that the plugin touches. Not the engine; just enough for the plugin's code to run.
+// Stand-in for the Unity engine: objects, components, transforms and the frame loop, plus the small
+// component types the plugin touches. Not the engine; just enough for the plugin's code to run.
 using System;
 using System.Collections.Generic;
 using System.Linq;
