@@ -266,6 +266,8 @@ namespace UnityEngine
         {
             for (float t = 0; t < seconds - dt / 2; t += dt) Frame(dt);
         }
+        // The components of type T on active objects now, so changes made while walking them do not disturb the walk.
+        internal static T[] Live<T>() => objects.Where(go => go && go.activeInHierarchy).SelectMany(go => go.components.OfType<T>()).ToArray();
         static void Send(string message)
         {
             foreach (var go in objects.ToArray())

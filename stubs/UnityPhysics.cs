@@ -81,8 +81,7 @@ namespace UnityEngine
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoredLayers.Contains((layer1, layer2));
         public static void IgnoreCollision(Collider a, Collider b) { ignoredPairs.Add((a, b)); ignoredPairs.Add((b, a)); }
         public static bool GetIgnoreCollision(Collider a, Collider b) => ignoredPairs.Contains((a, b));
-        internal static IEnumerable<BoxCollider> Boxes() =>
-            Loop.objects.Where(go => go && go.activeInHierarchy).SelectMany(go => go.components.OfType<BoxCollider>()).ToArray();
+        internal static IEnumerable<BoxCollider> Boxes() => Loop.Live<BoxCollider>();
 
         /// <summary>Fills results with the boxes within radius of the segment point0–point1; returns how many.</summary>
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -135,7 +134,7 @@ namespace UnityEngine
         /// <summary>Moves every body on an active object by its velocity, with gravity, and stops it on the ground.</summary>
         public static void Simulate(float step)
         {
-            foreach (var body in Loop.objects.Where(go => go && go.activeInHierarchy).SelectMany(go => go.components.OfType<Rigidbody>()).ToArray())
+            foreach (var body in Loop.Live<Rigidbody>())
             {
                 if (body.useGravity) body.linearVelocity += gravity * step;
                 var next = body.position + body.linearVelocity * step;
