@@ -200,7 +200,7 @@ namespace UnityEngine
     public class Shader : Object { public bool isSupported = true; }
     public class Material : Object { public Shader shader; }
     public enum KeyCode { None }
-    public class RectOffset { public int left, right, top, bottom; }
+    public class RectOffset { public int left, top, bottom; }
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public class AnimatorControllerParameter

@@ -277,7 +277,7 @@ public class ZInput
     readonly Dictionary<string, ButtonDef> m_buttons = new();
     public class ButtonDef
     {
-        public string Name, Path;
+        public string Path;
         public void Rebind(string path) => Path = path;
     }
     public ZInput() { s_held.Clear(); ResetKBMButtons(); }
@@ -290,7 +290,7 @@ public class ZInput
             AddButton(name, path, false, true, true, 0f, 0f);
     }
     void AddButton(string name, string path, bool altKey, bool showHints, bool rebindable, float repeatDelay, float repeatInterval) =>
-        m_buttons[name] = new ButtonDef { Name = name, Path = path };
+        m_buttons[name] = new ButtonDef { Path = path };
     public ButtonDef GetButtonDef(string name) => m_buttons.TryGetValue(name, out var def) ? def : null;
     public static bool GetButton(string name) => instance?.GetButtonDef(name) is { } def && s_held.Contains(def.Path);
     /// <summary>The host's part presses and releases keys by their path.</summary>
