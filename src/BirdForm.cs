@@ -174,7 +174,7 @@ namespace BIRDUP
             // The shrunken capsule keeps the same bottom so the bird's feet stay on the ground.
             // With height 0.55 and radius 0.22 the new center y is 0.0 + 0.275 = 0.275.
             capsule.center = new Vector3(oldCenter.x, bottom + Mathf.Max(capsule.height, capsule.radius * 2f) * 0.5f, oldCenter.z);
-            airspeed = flying ? 4f : 0f;
+            airspeed = flying ? BirdFlight.TakeoffSpeed : 0f;
             sprinting = false;
             sprintInput = default;
             if (player == Player.m_localPlayer)
@@ -319,13 +319,13 @@ namespace BIRDUP
             FallTimer.Invoke(player) = 0f;
             if (takeoff)
             {
-                takeoff = false; flying = true; launchedAt = Time.time; airspeed = 4f;
+                takeoff = false; flying = true; launchedAt = Time.time; airspeed = BirdFlight.TakeoffSpeed;
                 direction = (player.transform.forward + Vector3.up * 0.65f).normalized;
                 GroundTouch.Invoke(player) = 1f;
             }
             // Walking off a ledge starts flight. Backdating the launch by 1 s skips the takeoff
             // climb and the landing lockout.
-            if (!flying && Time.time >= settlingUntil && !player.IsOnGround()) { flying = true; launchedAt = Time.time - 1f; direction = player.transform.forward; airspeed = 4f; }
+            if (!flying && Time.time >= settlingUntil && !player.IsOnGround()) { flying = true; launchedAt = Time.time - 1f; direction = player.transform.forward; airspeed = BirdFlight.TakeoffSpeed; }
             if (flying && BirdFlight.CanLand(Time.time - launchedAt, player.IsOnGround(), direction.y, landing))
             {
                 flying = false; airspeed = 0f; landing = false; body.useGravity = true;
@@ -344,11 +344,11 @@ namespace BIRDUP
             // ground.
             if (Time.time - launchedAt < 0.35f) desired = (horizontal.normalized + Vector3.up * 0.65f).normalized;
             // Turning is limited to 100° per second.
-            direction = Vector3.RotateTowards(direction, desired, 100f * Mathf.Deg2Rad * dt, 1f).normalized;
+            direction = Vector3.RotateTowards(direction, desired, BirdFlight.TurnDegrees * Mathf.Deg2Rad * dt, 1f).normalized;
             airspeed = BirdFlight.StepSpeed(airspeed, direction.y, sprinting, dt);
             float step = airspeed * dt;
             // The extra 0.04 m lets the sweep catch surfaces just past this frame's step.
-            bool crashed = body.SweepTest(direction, out var crash, step + 0.04f, QueryTriggerInteraction.Ignore);
+            bool crashed = body.SweepTest(direction, out var crash, step + BirdFlight.Skin, QueryTriggerInteraction.Ignore);
             // This compares the hit normal's y to BirdHeight (0.55), which is roughly a slope
             // under 57°. Only a descending bird that launched more than 0.45 s ago lands on it.
             if (crashed && crash.normal.y > BirdHeight && direction.y < 0f && Time.time - launchedAt > 0.45f)
