@@ -262,23 +262,23 @@ namespace BIRDUP
             var shared = networkView ? networkView.GetZDO() : null;
             // The local player uses its own flight state. Remote players read the shared landed
             // flag, which defaults to landed when it is missing.
-            bool nearby = player == Player.m_localPlayer ? flying : shared != null && !shared.GetBool(LandedKey, true);
-            bool visualChanged = displayedInAir != nearby;
-            if (visualChanged && flyingModel != landedModel) { flyingModel.SetActive(nearby); landedModel.SetActive(!nearby); }
+            bool inAir = player == Player.m_localPlayer ? flying : shared != null && !shared.GetBool(LandedKey, true);
+            bool visualChanged = displayedInAir != inAir;
+            if (visualChanged && flyingModel != landedModel) { flyingModel.SetActive(inAir); landedModel.SetActive(!inAir); }
             Vector3 velocity = player.GetVelocity();
-            Quaternion targetRotation = Quaternion.LookRotation(nearby && velocity.sqrMagnitude > 0.2f ? velocity.normalized : player.transform.forward, Vector3.up);
+            Quaternion targetRotation = Quaternion.LookRotation(inAir && velocity.sqrMagnitude > 0.2f ? velocity.normalized : player.transform.forward, Vector3.up);
             modelRoot.transform.rotation = Quaternion.Slerp(modelRoot.transform.rotation, targetRotation, Time.deltaTime * 10f);
             // Flapping runs for 2.8 s out of every 4 s cycle, then glides for the remaining 1.2 s.
-            bool flapping = nearby && Mathf.Repeat(Time.time, 4f) < 2.8f;
+            bool flapping = inAir && Mathf.Repeat(Time.time, 4f) < 2.8f;
             bool flappingChanged = displayedFlapping != flapping;
             if (visualChanged || flappingChanged)
             foreach (var visual in animators)
             {
                 if (!visual.Animator) continue;
-                if (visualChanged && visual.HasFlying) visual.Animator.SetBool(visual.FlyingHash, nearby);
+                if (visualChanged && visual.HasFlying) visual.Animator.SetBool(visual.FlyingHash, inAir);
                 if ((flappingChanged || visualChanged) && visual.HasFlapping) visual.Animator.SetBool(visual.FlappingHash, flapping);
             }
-            displayedInAir = nearby;
+            displayedInAir = inAir;
             displayedFlapping = flapping;
             if (player == Player.m_localPlayer)
             {
@@ -294,13 +294,13 @@ namespace BIRDUP
             if (!active && !Begin()) return;
             bool input = controller && TakeInput(controller, false) && !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Minimap.IsOpen() && !Hud.InRadial();
             sprinting = sprintInput.Update(ZInput.GetButton("Run") || ZInput.GetButton("JoyRun"), ZInput.ToggleRun, input);
-            bool jumpHeld = jumpInput.Update(ZInput.GetButton("Jump"), ZInput.GetButton("JoyJump"), jump, input);
+            bool jumpPressed = jumpInput.Update(ZInput.GetButton("Jump"), ZInput.GetButton("JoyJump"), jump, input);
             // The bird only takes off when it has energy to fly, and takeoff stays set until
             // Motion uses it.
-            takeoff |= jumpHeld && !flying && Plugin.Instance.Energy.CanFly;
+            takeoff |= jumpPressed && !flying && Plugin.Instance.Energy.CanFly;
             // Jump cancels a landing that crouch started in the same frame, because it is checked
             // second.
-            if (crouch && flying) landing = true; if (jumpHeld) landing = false;
+            if (crouch && flying) landing = true; if (jumpPressed) landing = false;
             // When flying, the bird ignores normal walking input. On the ground it can only walk
             // forward.
             movedir = flying ? Vector3.zero : new Vector3(0f, 0f, Mathf.Clamp01(movedir.z));
