@@ -14,8 +14,8 @@ namespace BIRDUP
     /// </summary>
     internal sealed class BirdBindings
     {
-        internal const string ActionName = "BIRDUPToggle";
-        internal const string BindingSaveKey = "kbmBinding_BIRDUPToggle";
+        internal const string ActionName = DataMigration.ToggleAction;
+        internal const string BindingSaveKey = DataMigration.BindingSaveKey;
         private static readonly Action<ZInput, string, string, bool, bool, bool, float, float>
             AddButton = AccessTools.MethodDelegate<Action<ZInput, string, string, bool, bool, bool, float, float>>(
                 AccessTools.Method(typeof(ZInput), "AddButton", new[] {
@@ -38,7 +38,7 @@ namespace BIRDUP
             string source = DataMigration.SelectBindingSaveKey(PlatformPrefs.HasKey);
             // A binding found under this key is copied into BIRDUP's own key, so later reads and
             // the settings screen use a single key.
-            if (source == "kbmBinding_HearthBirdToggle")
+            if (source == DataMigration.PreviousBindingSaveKey)
             {
                 PlatformPrefs.SetString(BindingSaveKey, PlatformPrefs.GetString(source, ""));
                 source = BindingSaveKey;
@@ -233,7 +233,7 @@ namespace BIRDUP
             Bind(player);
             if (current != null)
             {
-                player.m_customData["BIRDUP.flightEnergy"] = current.Save();
+                player.m_customData[FlightEnergy.SaveKey] = current.Save();
             }
         }
 
@@ -294,7 +294,7 @@ namespace BIRDUP
             }
             // The bar shows only in bird form with energy below 100.
             if (!player || current == null || !Hud.instance || !Hud.instance.m_staminaBar2Root ||
-                !Hud.instance.m_staminaText || current.Value >= 100 || !BirdForm.IsActive(player) ||
+                !Hud.instance.m_staminaText || current.Value >= FlightEnergy.Maximum || !BirdForm.IsActive(player) ||
                 player.IsDead() || player.InIntro() || !Hud.instance.IsVisible() || Hud.IsUserHidden())
             {
                 HideHud();
@@ -342,7 +342,7 @@ namespace BIRDUP
                 root.gameObject.SetActive(true);
             }
             // Energy 45 gives a ratio of .45 and a fill width of 90.
-            float ratio = (float)(current.Value / 100d);
+            float ratio = (float)(current.Value / FlightEnergy.Maximum);
             var size = new Vector2(200 * ratio, 16);
             if (fill.sizeDelta != size)
             {
