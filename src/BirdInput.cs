@@ -109,9 +109,9 @@ namespace BIRDUP
             // act on the template's binding.
             button.onClick = new Button.ButtonClickedEvent();
             row.SetSiblingIndex(keys[keys.Count - 1].m_keyTransform.GetSiblingIndex() + 1);
-            var defaultAction = row.gameObject.AddComponent<BirdBindingRow>();
-            defaultAction.previousLeft = bottomLeft;
-            defaultAction.previousRight = bottomRight;
+            var birdRow = row.gameObject.AddComponent<BirdBindingRow>();
+            birdRow.previousLeft = bottomLeft;
+            birdRow.previousRight = bottomRight;
             keys.Add(new KeySetting {
                 m_keyName = ActionName,
                 m_keyTransform = row,
@@ -144,25 +144,25 @@ namespace BIRDUP
         /// </summary>
         internal static void FinishSettingsRow(List<KeySetting> keys)
         {
-            var defaultKey = keys?.FirstOrDefault(item => item.m_keyName == ActionName);
-            var defaultAction = defaultKey != null
-                ? defaultKey.m_keyTransform.GetComponent<BirdBindingRow>() : null;
-            if (!defaultAction)
+            var birdKey = keys?.FirstOrDefault(item => item.m_keyName == ActionName);
+            var birdRow = birdKey != null
+                ? birdKey.m_keyTransform.GetComponent<BirdBindingRow>() : null;
+            if (!birdRow)
             {
                 return;
             }
-            var button = defaultKey.m_keyTransform.GetComponentInChildren<Button>(true);
+            var button = birdKey.m_keyTransform.GetComponentInChildren<Button>(true);
             var navigation = button.navigation;
             navigation.mode = Navigation.Mode.Explicit;
-            navigation.selectOnUp = defaultAction.previousLeft;
-            navigation.selectOnRight = defaultAction.previousRight;
+            navigation.selectOnUp = birdRow.previousLeft;
+            navigation.selectOnRight = birdRow.previousRight;
             navigation.selectOnDown = navigation.selectOnLeft = null;
             button.navigation = navigation;
-            if (defaultAction.previousLeft)
+            if (birdRow.previousLeft)
             {
-                navigation = defaultAction.previousLeft.navigation;
+                navigation = birdRow.previousLeft.navigation;
                 navigation.selectOnDown = button;
-                defaultAction.previousLeft.navigation = navigation;
+                birdRow.previousLeft.navigation = navigation;
             }
         }
     }
