@@ -401,7 +401,7 @@ namespace BIRDUP
         [HarmonyPatch(typeof(Player), "Interact"), HarmonyPrefix]
         static bool Interact(Player __instance) => !BirdForm.IsActive(__instance);
     }
-    [BepInPlugin(Guid, "BIRDUP", Version), BepInDependency(Jotunn.Main.ModGuid), BepInIncompatibility("lormelor.hearthbird"), BepInDependency("lormelor.hearthsort", BepInDependency.DependencyFlags.SoftDependency), NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
+    [BepInPlugin(Guid, "BIRDUP", Version), BepInDependency(Jotunn.Main.ModGuid), BepInIncompatibility(DataMigration.PreviousPluginGuid), BepInDependency("lormelor.hearthsort", BepInDependency.DependencyFlags.SoftDependency), NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "lormelor.birdup", Version = "0.1.5";
@@ -420,7 +420,7 @@ namespace BIRDUP
                 patches = new Harmony(Guid); patches.PatchAll(typeof(BirdPatches).Assembly);
                 VerifyPatches();
                 BirdBindings.Register(ZInput.instance, true);
-                Logger.LogInfo("BIRDUP 0.1.5 loaded; all 17 bird hooks verified.");
+                Logger.LogInfo("BIRDUP " + Version + " loaded; all 17 bird hooks verified.");
             }
             catch (Exception error)
             {
