@@ -41,7 +41,7 @@ namespace BIRDUP.Core
         /// </summary>
         public static float Pitch(float lookY) => (float)Math.Asin(Math.Max(-.64f, Math.Min(.64f, lookY)));
         public static bool CanLand(float airborneFor, bool contact, float verticalHeading, bool landing) =>
-            airborneFor > .45f & contact && (landing || verticalHeading < .12f);
+            airborneFor > .45f && contact && (landing || verticalHeading < .12f);
         static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
         static float BoundedSpeed(float speed) => Finite(speed) ? Math.Max(0f, Math.Min(MaximumSpeed, speed)) : 0f;
         public static float TargetSpeed(float verticalHeading, bool sprint)
