@@ -10,7 +10,7 @@ namespace BIRDUP.Core
         /// <summary>The abandoned Hearth Bird plugin GUID that saved energy under its old keys.</summary>
         public const string PreviousPluginGuid = "lormelor.hearthbird";
 
-        /// <summary>Old player-profile key, preserved so energy survives rename and occupancy switch.</summary>
+        /// <summary>Old player-profile key, preserved so energy survives the rename.</summary>
         public const string PreviousEnergyKey = "HearthBird.flightEnergy";
 
         /// <summary>Binding persistence key used by the previous Hearth Bird release.</summary>
@@ -93,7 +93,7 @@ namespace BIRDUP.Core
         public string Save() => Value.ToString("R", CultureInfo.InvariantCulture);
     }
 
-    /// <summary>Frame-rate-independent periodic gate used for low-frequency overlay work.</summary>
+    /// <summary>Frame-rate-independent periodic gate used for low-frequency maintenance work.</summary>
     internal struct PeriodicWork
     {
         private float next;
